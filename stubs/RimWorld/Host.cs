@@ -69,7 +69,7 @@ namespace Verse
             var keyed = Path.Combine(rootDir, "Languages", "English", "Keyed");
             if (Directory.Exists(keyed))
                 foreach (var file in Directory.GetFiles(keyed, "*.xml"))
-                    foreach (var entry in XElement.Load(file).Elements()) Translator.Keyed[entry.Name.LocalName] = entry.Value;
+                    foreach (var entry in XElement.Load(file).Elements()) Translator.Keyed[entry.Name.LocalName] = entry.Value.Replace("\\n", "\n");
             DefOfHelper.BindDefOfs(AllTypes);
             return Mods.LastOrDefault();
         }
