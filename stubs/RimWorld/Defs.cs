@@ -194,7 +194,7 @@ namespace RimWorld
     /// <summary>The game's own defs that the mod and the host name, made in code.</summary>
     public static class VanillaDefs
     {
-        public static ThingDef Human, Muffalo, Knife;
+        public static ThingDef Human, Muffalo, Knife, Corpse;
         public static PawnKindDef Colonist, Visitor, MuffaloKind;
         public static BiomeDef TemperateForest;
         public static FactionDef PlayerColony, Outlanders;
@@ -209,6 +209,7 @@ namespace RimWorld
             GenDefDatabase.Add(new FleckDef { defName = "ExplosionFlash" });
             Human = GenDefDatabase.Add(new ThingDef { defName = "Human", race = new RaceProperties { humanlike = true } });
             Muffalo = GenDefDatabase.Add(new ThingDef { defName = "Muffalo", race = new RaceProperties() });
+            Corpse = GenDefDatabase.Add(new ThingDef { defName = "Corpse" });
             Knife = GenDefDatabase.Add(new ThingDef { defName = "MeleeWeapon_Knife", label = "knife", isMeleeWeapon = true });
             Colonist = GenDefDatabase.Add(new PawnKindDef { defName = "Colonist", race = Human });
             Visitor = GenDefDatabase.Add(new PawnKindDef { defName = "Villager", race = Human });

@@ -77,6 +77,7 @@ namespace Verse
     public class Corpse : ThingWithComps
     {
         public Pawn InnerPawn;
+        public Corpse() { def = VanillaDefs.Corpse; }
         public override string Label => "corpse of " + InnerPawn?.Label;
 
         public override void ExposeData()
