@@ -658,6 +658,9 @@ namespace TheZone
             // Reduce emission exposure every ~1 second
             if (Find.TickManager.TicksGame % 60 == 0) ReduceEmissionExposure();
 
+            // Release pawns that reach a roof only now; their shelter job never ends by itself
+            if (Find.TickManager.TicksGame % 60 == 0) ReleaseShelteredPawns(false);
+
             // Random wildlife respawn throughout cooldown
             if (Find.TickManager.TicksGame % 600 == 0) TryRespawnWildAnimal();
 
@@ -839,9 +842,9 @@ namespace TheZone
         }
 
         /// <summary>
-        /// Ends the shelter job of pawns that have reached a roofed cell. Build-up and emission
-        /// call it with nudgeOutdoor false; the cooldown entry calls it once with true so sheltered
-        /// animals are also sent back to open ground.
+        /// Ends the shelter job of pawns that have reached a roofed cell. Build-up, emission and
+        /// cooldown ticks call it with nudgeOutdoor false; the cooldown entry calls it once with
+        /// true so sheltered animals are also sent back to open ground.
         /// </summary>
         private void ReleaseShelteredPawns(bool nudgeOutdoor = false)
         {

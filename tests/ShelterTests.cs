@@ -48,6 +48,21 @@ namespace TheZone.Tests
         }
 
         [Fact]
+        public void A_visitor_still_on_its_way_when_the_emission_passes_is_released_under_the_roof()
+        {
+            Map map = Colony.New();
+            var cond = Colony.Fire(map);
+            Colony.RunTo(cond, "Emission Active");
+            Host.Tick(cond.GetCurrentPhaseTicksLeft() - 12);
+            Pawn visitor = Colony.Spawn(map, 29, 29, VanillaDefs.Visitor, Colony.Visitors());
+            Colony.RunTo(cond, "Emission Passing");
+            Assert.Same(STK_DefOf.STK_SeekShelter, visitor.CurJobDef);
+            Colony.RunToEnd(map);
+            Assert.True(map.roofGrid.Roofed(visitor.Position));
+            Assert.Null(visitor.CurJobDef);
+        }
+
+        [Fact]
         public void The_seek_shelter_driver_walks_to_its_cell_and_keeps_waiting_under_the_roof()
         {
             Map map = Colony.New();
