@@ -233,7 +233,7 @@ namespace TheZone
             phaseEmissionEnd = phaseBuildupEnd + emissionTicks;
             phaseCooldownEnd = phaseEmissionEnd + cooldownTicks;
 
-            // Open timer window in top-left corner
+            // Open timer window in top-right corner
             Find.WindowStack.Add(new Window_EmissionTimer(this));
 
             // Trigger warning phase entry effects immediately
