@@ -183,9 +183,9 @@ namespace TheZone
                 // ticks * 60 / TicksPerHour turns ticks into whole game minutes, which the next
                 // two lines split into hours and minutes. Example: 3000 ticks gives 72, so h = 1,
                 // m = 12 and the text reads 1h 12m remaining; 1800 ticks gives 43m remaining.
-                int gameHours = ticks * 60 / TicksPerHour;
-                int h = gameHours / 60;
-                int m = gameHours % 60;
+                int gameMinutes = ticks * 60 / TicksPerHour;
+                int h = gameMinutes / 60;
+                int m = gameMinutes % 60;
                 return h > 0 ? $"{h}h {m:00}m remaining" : $"{m}m remaining";
             }
         }
@@ -196,13 +196,13 @@ namespace TheZone
         /// </summary>
         public int GetCurrentPhaseTicksLeft()
         {
-            int gameTick = base.TicksPassed;
+            int ticksPassed = base.TicksPassed;
             switch (this.currentPhase)
             {
-                case EmissionPhase.Warning:  return phaseWarningEnd - gameTick;
-                case EmissionPhase.Buildup:  return phaseBuildupEnd - gameTick;
-                case EmissionPhase.Emission: return phaseEmissionEnd - gameTick;
-                case EmissionPhase.Cooldown: return phaseCooldownEnd - gameTick;
+                case EmissionPhase.Warning:  return phaseWarningEnd - ticksPassed;
+                case EmissionPhase.Buildup:  return phaseBuildupEnd - ticksPassed;
+                case EmissionPhase.Emission: return phaseEmissionEnd - ticksPassed;
+                case EmissionPhase.Cooldown: return phaseCooldownEnd - ticksPassed;
                 default:                     return 0;
             }
         }
@@ -246,10 +246,10 @@ namespace TheZone
         /// </summary>
         public override void GameConditionTick()
         {
-            int gameTick = base.TicksPassed;
+            int ticksPassed = base.TicksPassed;
 
             // Determine current phase from tick boundaries
-            EmissionPhase desiredPhase = GetExpectedPhase(gameTick);
+            EmissionPhase desiredPhase = GetExpectedPhase(ticksPassed);
 
             // Phase transition
             if (desiredPhase != this.currentPhase)
@@ -268,10 +268,10 @@ namespace TheZone
 
             switch (this.currentPhase)
             {
-                case EmissionPhase.Warning:  this.TickWarning(gameTick);  break;
-                case EmissionPhase.Buildup:  this.TickBuildup(gameTick);  break;
-                case EmissionPhase.Emission: this.TickEmission(gameTick); break;
-                case EmissionPhase.Cooldown: this.TickCooldown(gameTick); break;
+                case EmissionPhase.Warning:  this.TickWarning(ticksPassed);  break;
+                case EmissionPhase.Buildup:  this.TickBuildup(ticksPassed);  break;
+                case EmissionPhase.Emission: this.TickEmission(ticksPassed); break;
+                case EmissionPhase.Cooldown: this.TickCooldown(ticksPassed); break;
             }
         }
 
@@ -676,9 +676,9 @@ namespace TheZone
             // the 21st, about 630 ticks unroofed; at 50% each step is 0.024.
             Map map = base.SingleMap;
             if (map == null) return;
-            const float rampPerTick = 0.048f;
+            const float rampPerCall = 0.048f;
             float multiplier = TheZoneMod.Settings.exposureSeverityPercent / 100f;
-            float severityGain = rampPerTick * multiplier;
+            float severityGain = rampPerCall * multiplier;
             foreach (Pawn p in map.mapPawns.AllPawnsSpawned.ToList())
             {
                 if (p.Dead) continue;

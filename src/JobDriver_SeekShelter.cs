@@ -55,11 +55,11 @@ namespace TheZone {
             // nearest cells.
             for (int i = 0; i < count; i++)
             {
-                IntVec3 adj = pawn.Position + GenRadial.RadialPattern[i];
-                if (!(adj.InBounds(map) && adj.Standable(map))) continue;
-                if (!map.roofGrid.Roofed(adj)) continue;
-                if (!pawn.CanReach(adj, PathEndMode.OnCell, Danger.Deadly)) continue;
-                target = adj;
+                IntVec3 cell = pawn.Position + GenRadial.RadialPattern[i];
+                if (!(cell.InBounds(map) && cell.Standable(map))) continue;
+                if (!map.roofGrid.Roofed(cell)) continue;
+                if (!pawn.CanReach(cell, PathEndMode.OnCell, Danger.Deadly)) continue;
+                target = cell;
                 return true;
             }
 
