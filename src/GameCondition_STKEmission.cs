@@ -416,9 +416,7 @@ namespace TheZone
                 ApplyAnimalShelterRestriction();
             }
             // Clear emission exposure — pawns at emission start get a clean slate
-            Map map;
-            Map storm;
-            map = base.SingleMap;
+            Map map = base.SingleMap;
             if (map != null)
             {
                 foreach (Pawn p in map.mapPawns.AllPawnsSpawned.ToList())
@@ -434,14 +432,13 @@ namespace TheZone
             Find.CameraDriver?.shaker.DoShake(35f, 120);
 
             // Force STK_EmissionStorm weather, with its age set to 4000 ticks
-            storm = base.SingleMap;
             // Setting the weather age to 4000 right after TransitionTo makes the storm show at
             // full strength at once rather than blending in; the check skips this when the storm
             // is already current.
-            if (storm != null && storm.weatherManager.curWeather != STK_DefOf.STK_EmissionStorm)
+            if (map != null && map.weatherManager.curWeather != STK_DefOf.STK_EmissionStorm)
             {
-                storm.weatherManager.TransitionTo(STK_DefOf.STK_EmissionStorm);
-                storm.weatherManager.curWeatherAge = 4000;
+                map.weatherManager.TransitionTo(STK_DefOf.STK_EmissionStorm);
+                map.weatherManager.curWeatherAge = 4000;
             }
         }
 
@@ -763,10 +760,9 @@ namespace TheZone
             // If no free standable edge cell is found the generated pawn is destroyed, so it is
             // never left unspawned.
             Pawn pawn = PawnGenerator.GeneratePawn(request);
-            IntVec3 spawnCell;
             if (CellFinder.TryFindRandomEdgeCellWith(
                 c => c.Standable(map) && c.GetFirstPawn(map) == null,
-                map, 0f, out spawnCell))
+                map, 0f, out IntVec3 spawnCell))
                 GenSpawn.Spawn(pawn, spawnCell, map);
             else
                 pawn.Destroy();
@@ -819,8 +815,7 @@ namespace TheZone
             if (map.roofGrid.Roofed(pawn.Position)) return;
             if (pawn.CurJobDef == STK_DefOf.STK_SeekShelter) return;
 
-            IntVec3 target;
-            if (!TryFindShelterCell(pawn, map, out target)) return;
+            if (!TryFindShelterCell(pawn, map, out IntVec3 target)) return;
 
             Job job = JobMaker.MakeJob(STK_DefOf.STK_SeekShelter, target);
             // InterruptForced ends whatever the pawn was doing, and the old job is not resumed
@@ -831,10 +826,9 @@ namespace TheZone
 
         private static void AssignFleeJob(Pawn pawn)
         {
-            IntVec3 target;
             // With no exit spot the pawn keeps its current job; exitMapOnArrival makes it leave
             // the map when it reaches the spot.
-            if (!RCellFinder.TryFindBestExitSpot(pawn, out target)) return;
+            if (!RCellFinder.TryFindBestExitSpot(pawn, out IntVec3 target)) return;
             Job job = JobMaker.MakeJob(JobDefOf.Goto, target);
             job.exitMapOnArrival = true;
             pawn.jobs.StartJob(job, JobCondition.InterruptForced, null,
@@ -853,9 +847,8 @@ namespace TheZone
 
             foreach (Pawn p in map.mapPawns.AllPawnsSpawned.ToList())
             {
-                Job job;
                 if (p == null || p.Dead || !p.Spawned) continue;
-                job = p.jobs.curJob;
+                Job job = p.jobs.curJob;
                 if (job == null || job.def != STK_DefOf.STK_SeekShelter) continue;
 
                 // Pawns still in the open keep their shelter job.
@@ -891,8 +884,7 @@ namespace TheZone
         {
             IntVec3 best = IntVec3.Invalid;
             int numCells = GenRadial.NumCellsInRadius(60f);
-            int i = 0;
-            while (i < numCells)
+            for (int i = 0; i < numCells; i++)
             {
                 IntVec3 cell = pawn.Position + GenRadial.RadialPattern[i];
                 if (cell.InBounds(map) && cell.Standable(map) && map.roofGrid.Roofed(cell)
@@ -901,7 +893,6 @@ namespace TheZone
                     best = cell;
                     break;
                 }
-                i++;
             }
 
             if (best.IsValid)
@@ -921,10 +912,9 @@ namespace TheZone
                 return true;
             }
 
-            IntVec3 exitSpot;
             // With no roofed cell in range, the map exit spot becomes the shelter job's target
             // instead.
-            if (RCellFinder.TryFindBestExitSpot(pawn, out exitSpot))
+            if (RCellFinder.TryFindBestExitSpot(pawn, out IntVec3 exitSpot))
             {
                 target = exitSpot;
                 return true;
