@@ -1191,11 +1191,11 @@ namespace TheZone
             base.ExposeData();
             Scribe_Values.Look(ref currentPhase,         "currentPhase",         EmissionPhase.Warning);
             // These defaults apply only when a key is missing from the save, and they describe
-            // phases of exactly 2500 ticks each.
-            Scribe_Values.Look(ref phaseWarningEnd,      "phaseWarningEnd",      2500);
-            Scribe_Values.Look(ref phaseBuildupEnd,      "phaseBuildupEnd",      5000);
-            Scribe_Values.Look(ref phaseEmissionEnd,     "phaseEmissionEnd",     7500);
-            Scribe_Values.Look(ref phaseCooldownEnd,     "phaseCooldownEnd",     10000);
+            // phases of exactly one hour (TicksPerHour) each.
+            Scribe_Values.Look(ref phaseWarningEnd,      "phaseWarningEnd",      TicksPerHour);
+            Scribe_Values.Look(ref phaseBuildupEnd,      "phaseBuildupEnd",      2 * TicksPerHour);
+            Scribe_Values.Look(ref phaseEmissionEnd,     "phaseEmissionEnd",     3 * TicksPerHour);
+            Scribe_Values.Look(ref phaseCooldownEnd,     "phaseCooldownEnd",     4 * TicksPerHour);
             Scribe_Values.Look(ref skyLerpFactor,        "skyLerpFactor",        0f);
             Scribe_Values.Look(ref nextShakeTick,        "nextShakeTick",        -1);
             Scribe_Values.Look(ref nextAmbientSoundTick, "nextAmbientSoundTick", -1);

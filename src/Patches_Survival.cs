@@ -159,7 +159,7 @@ namespace TheZone
             // RULE 1 / RULE 2: check destination roof
             IntVec3 target = dest.Cell;
             // Destinations without a valid cell get vanilla reachability.
-            if (!target.IsValid || target == IntVec3.Invalid) return true;
+            if (!target.IsValid) return true;
             if (map.roofGrid.Roofed(target)) return true;
 
             // RULE 2: unroofed target is out of bounds
